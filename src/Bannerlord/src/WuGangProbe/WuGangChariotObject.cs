@@ -184,6 +184,7 @@ namespace WuGangProbe
                     visualL = v1.Y - v0.Y;
                     visualW = v1.X - v0.X;
                 } catch {}
+                LogSpawn(cEntity, vEntity, colliderH, visualH);
 
                 int idx = System.Threading.Interlocked.Increment(ref _counter);
 
