@@ -59,14 +59,20 @@ namespace WuGangProbe.Example
             return archer;
         }
 
-        public static bool IsOnCart(Agent agent, GameEntity cart)
+        /// <summary>The agent's position in the cart's own frame: x along s, y along f, z along u.</summary>
+        public static Vec3 LocalPosition(Agent agent, GameEntity cart)
         {
             MatrixFrame frame = cart.GetFrame();
             Vec3 d = agent.Position - frame.origin;
             float Dot(Vec3 axis) => d.x * axis.x + d.y * axis.y + d.z * axis.z;
-            return Math.Abs(Dot(frame.rotation.s)) <= WuGangChariotObject.FootprintX / 2f
-                && Math.Abs(Dot(frame.rotation.f)) <= WuGangChariotObject.FootprintY / 2f
-                && Dot(frame.rotation.u) > 0f && Dot(frame.rotation.u) <= WuGangChariotObject.Height;
+            return new Vec3(Dot(frame.rotation.s), Dot(frame.rotation.f), Dot(frame.rotation.u));
+        }
+
+        public static bool IsOnCart(Agent agent, GameEntity cart)
+        {
+            Vec3 local = LocalPosition(agent, cart);
+            return Math.Abs(local.x) <= WuGangChariotObject.FootprintX / 2f && Math.Abs(local.y) <= WuGangChariotObject.FootprintY / 2f
+                && local.z > 0f && local.z <= WuGangChariotObject.Height;
         }
 
         /// <summary>What the scene holds: carts, arrow barrels, soldiers standing on carts, archers with full quivers.</summary>

@@ -79,8 +79,6 @@ namespace WuGangProbe.Tests
 
         private static float Flat(Vec3 a, Vec3 b) => MathF.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y));
 
-        private static float Dot(Vec3 a, Vec3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
-
         private static float AngleBetween(float a, float b) => MathF.Abs(MathF.Atan2(MathF.Sin(a - b), MathF.Cos(a - b)));
 
         /// <summary>The carts' angles around the centre, in order, and the middle of the widest gap between neighbours.</summary>
@@ -130,11 +128,11 @@ namespace WuGangProbe.Tests
                 Vec3 outward = frame.origin - centre;
                 Assert.Equal(RadiusFor(16), frame.rotation.f.x * outward.x + frame.rotation.f.y * outward.y, 2);
                 Assert.Equal(1f, frame.rotation.s.x * frame.rotation.f.y - frame.rotation.s.y * frame.rotation.f.x, 3); // s × f = up
-                float Along(Agent a, Vec3 axis) => Dot(a.Position - frame.origin, axis);
+                var local = crew.Select(a => GameSide.LocalPosition(a, cart)).ToList();
                 // Side by side on the cart's floor, 0.55 m either side of its point (-0.05, 0.8, 0.957).
-                Assert.Equal(new[] { -0.6f, 0.5f }, crew.Select(a => MathF.Round(Along(a, frame.rotation.s), 3)).OrderBy(x => x));
-                Assert.All(crew, a => Assert.Equal(0.8f, Along(a, frame.rotation.f), 3));
-                Assert.All(crew, a => Assert.Equal(0.957f, Along(a, frame.rotation.u), 3));
+                Assert.Equal(new[] { -0.6f, 0.5f }, local.Select(l => MathF.Round(l.x, 3)).OrderBy(x => x));
+                Assert.All(local, l => Assert.Equal(0.8f, l.y, 3));
+                Assert.All(local, l => Assert.Equal(0.957f, l.z, 3));
             }
             var inner = _player.ActiveAgents.Where(a => !carts.Any(c => GameSide.IsOnCart(a, c))).ToList();
             Assert.Equal(8, inner.Count);
