@@ -159,30 +159,18 @@ namespace WuGangProbe
                 vEntity.AddTag("WuGangChariot");
                 vEntity.AddTag("WuGangChariotVisual");
 
-                try {
-                    vEntity.RecomputeBoundingBox();
-                    Vec3 vMin = vEntity.GetBoundingBoxMin();
-                    Vec3 vMax = vEntity.GetBoundingBoxMax();
-                } catch { }
-
                 float colliderH = 0f, visualH = 0f;
-                float colliderL = 0f, colliderW = 0f;
-                float visualL = 0f, visualW = 0f;
                 try {
                     cEntity.RecomputeBoundingBox();
                     Vec3 c0 = cEntity.GetBoundingBoxMin();
                     Vec3 c1 = cEntity.GetBoundingBoxMax();
                     colliderH = c1.Z - c0.Z;
-                    colliderL = c1.Y - c0.Y;
-                    colliderW = c1.X - c0.X;
                 } catch {}
                 try {
                     vEntity.RecomputeBoundingBox();
                     Vec3 v0 = vEntity.GetBoundingBoxMin();
                     Vec3 v1 = vEntity.GetBoundingBoxMax();
                     visualH = v1.Z - v0.Z;
-                    visualL = v1.Y - v0.Y;
-                    visualW = v1.X - v0.X;
                 } catch {}
                 LogSpawn(cEntity, vEntity, colliderH, visualH);
 
@@ -260,8 +248,6 @@ namespace WuGangProbe
                         entity.AddBodyFlags(BodyFlags.Barrier | BodyFlags.Barrier3D, true);
                     }
                     RecreateBody(entity);
-                    int rawAfter = (int)entity.BodyFlag;
-                    string ename = entity.Name ?? "<null>";
                 }
             }
             catch (Exception ex)
@@ -282,7 +268,7 @@ namespace WuGangProbe
         {
             try
             {
-                var method = ((object)e).GetType().GetMethod("RecreateBody",
+                var method = e.GetType().GetMethod("RecreateBody",
                     BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 if (method != null) method.Invoke(e, null);
             }

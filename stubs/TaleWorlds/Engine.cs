@@ -83,7 +83,6 @@ namespace TaleWorlds.Engine
             return prefab == null ? null : new GameEntity(scene, prefab, frame);
         }
 
-        public string Name => _prefab.Name;
         public BodyFlags BodyFlag { get; set; }
         public int ChildCount => 0;
 
