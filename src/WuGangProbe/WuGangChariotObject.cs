@@ -121,8 +121,8 @@ namespace WuGangProbe
                     // Offsets beyond 2 m are treated as bad reads.
                     groundOffset = highestGround - visualMinZ;
                     float absOfs = Math.Abs(groundOffset);
-                    bool ramBottomAtZero = Math.Abs(visualMinZ) < 0.5f;
-                    if (ramBottomAtZero && highestGround > 0.5f)
+                    bool visualBottomAtZero = Math.Abs(visualMinZ) < 0.5f;
+                    if (visualBottomAtZero && highestGround > 0.5f)
                     {
                         // visualMin already at 0 — probably already grounded.
                         groundOffset = 0f;

@@ -198,13 +198,13 @@ namespace WuGangProbe
             Team team = m.PlayerTeam;
             if (team == null || f == null) return false;
 
-            var forts = new List<Agent>();
+            var members = new List<Agent>();
             for (int i = 0; i < team.ActiveAgents.Count; i++)
             {
                 Agent a = team.ActiveAgents[i];
-                if (a != null && a.Health > 0f && a.Formation == f) forts.Add(a);
+                if (a != null && a.Health > 0f && a.Formation == f) members.Add(a);
             }
-            int count = forts.Count;
+            int count = members.Count;
             if (count < MinCarCount)
             {
                 InformationManager.DisplayMessage(new InformationMessage("[WuGang] 当前队伍人数太少，无法完成布阵"));
@@ -212,7 +212,7 @@ namespace WuGangProbe
             }
 
             Vec3 c = Vec3.Zero;
-            for (int i = 0; i < count; i++) c = c + forts[i].Position;
+            for (int i = 0; i < count; i++) c = c + members[i].Position;
             c = c * (1f / count);
 
             float barrierRadial = WallPropRegistry.FootprintRadialFor(WuGangSettings.Instance.WallPropId) * 0.5f;
@@ -251,7 +251,7 @@ namespace WuGangProbe
                 foreach (var b in state.Barriers) b.Remove();
                 state.Barriers.Clear();
             }
-            state.Members = forts;
+            state.Members = members;
             state.Center = c;
             state.BarrierRadius = barrierRadius;
             state.SoldierRadius = currentSoldierRadius;
@@ -431,13 +431,13 @@ namespace WuGangProbe
                 var item = ring.Barriers[i];
                 try
                 {
-                    Vec3 beaconPos = item.Position + item.Rotation.s * CarFloorLocal.x + item.Rotation.f * CarFloorLocal.y + new Vec3(0f, 0f, CarFloorLocal.z, -1f);
+                    Vec3 carFloorPos = item.Position + item.Rotation.s * CarFloorLocal.x + item.Rotation.f * CarFloorLocal.y + new Vec3(0f, 0f, CarFloorLocal.z, -1f);
                     Agent carA = alive[carTook];
-                    Vec3 supportPos = beaconPos + item.Rotation.s * -CarPairOffsetX;
-                    carA.TeleportToPosition(supportPos);
+                    Vec3 leftPos = carFloorPos + item.Rotation.s * -CarPairOffsetX;
+                    carA.TeleportToPosition(leftPos);
                     carTook++;
                 }
-                catch (Exception exBeacon) { Log("carFloor loop err: " + exBeacon.Message); }
+                catch (Exception exCarFloor) { Log("carFloor loop err: " + exCarFloor.Message); }
             }
 
             for (int i = 0; i < carCount && carTook < carQTake; i++)
@@ -445,13 +445,13 @@ namespace WuGangProbe
                 var item = ring.Barriers[i];
                 try
                 {
-                    Vec3 beaconPos = item.Position + item.Rotation.s * CarFloorLocal.x + item.Rotation.f * CarFloorLocal.y + new Vec3(0f, 0f, CarFloorLocal.z, -1f);
+                    Vec3 carFloorPos = item.Position + item.Rotation.s * CarFloorLocal.x + item.Rotation.f * CarFloorLocal.y + new Vec3(0f, 0f, CarFloorLocal.z, -1f);
                     Agent carA = alive[carTook];
-                    Vec3 marksmanPos = beaconPos + item.Rotation.s * CarPairOffsetX;
-                    carA.TeleportToPosition(marksmanPos);
+                    Vec3 rightPos = carFloorPos + item.Rotation.s * CarPairOffsetX;
+                    carA.TeleportToPosition(rightPos);
                     carTook++;
                 }
-                catch (Exception exBeacon) { Log("carFloor loop err: " + exBeacon.Message); }
+                catch (Exception exCarFloor) { Log("carFloor loop err: " + exCarFloor.Message); }
             }
 
             // 内圈层：其余编队成员（补充兵），每层最多 2×车数，最多三层，由外向内排布。
