@@ -234,8 +234,7 @@ namespace WuGangProbe
                 innerQ = count - capQ;
             }
             float barrierRadius = RadiusForCarCount(carCount);
-            float soldierRadius = barrierRadius;
-            float currentSoldierRadius = Math.Max(soldierRadius - barrierRadial - 1f, MinRingRadius);
+            float soldierRadius = Math.Max(barrierRadius - barrierRadial - 1f, MinRingRadius);
 
             // 单编队：替换该编队已有的车墙 ring（再按一次），而非整体重建；多编队各自独立
             RingState state = null;
@@ -254,7 +253,7 @@ namespace WuGangProbe
             state.Members = members;
             state.Center = c;
             state.BarrierRadius = barrierRadius;
-            state.SoldierRadius = currentSoldierRadius;
+            state.SoldierRadius = soldierRadius;
             state.CarSoldierCount = carQ;
             state.InnerSoldierCount = innerQ;
 
@@ -266,7 +265,7 @@ namespace WuGangProbe
 
             // 补给箭桶（与车墙同时生成）
             ClearQuivers(state);
-            SpawnQuivers(c, soldierRadius - 3f, state);
+            SpawnQuivers(c, barrierRadius - 3f, state);
 
             InformationManager.DisplayMessage(new InformationMessage(string.Format("[WuGang] 布阵：{0}人（{1}人上车/{2}人内圈），{3}辆车@R{4:F1}m（↑/↓调半径）", count, carQ, innerQ, carCount, barrierRadius)));
             return true;
@@ -379,8 +378,7 @@ namespace WuGangProbe
             }
 
             float barrierRadial = WallPropRegistry.FootprintRadialFor(WuGangSettings.Instance.WallPropId) * 0.5f;
-            float soldierRadius = newBarrierRadius;
-            float currentSoldierRadius = Math.Max(soldierRadius - barrierRadial - 1f, MinRingRadius);
+            float soldierRadius = Math.Max(newBarrierRadius - barrierRadial - 1f, MinRingRadius);
 
             // 销毁旧全车，按新半径重建
             foreach (var b in ring.Barriers) b.Remove();
@@ -390,10 +388,10 @@ namespace WuGangProbe
             ring.Barriers.AddRange(built);
             // 箭桶随圆阵重布
             ClearQuivers(ring);
-            SpawnQuivers(ring.Center, soldierRadius - 3f, ring);
+            SpawnQuivers(ring.Center, newBarrierRadius - 3f, ring);
 
             ring.BarrierRadius = newBarrierRadius;
-            ring.SoldierRadius = currentSoldierRadius;
+            ring.SoldierRadius = soldierRadius;
             ring.CarSoldierCount = carQ;
             ring.InnerSoldierCount = innerQ;
 
@@ -477,7 +475,7 @@ namespace WuGangProbe
             for (int j = 0; j < count; j++)
             {
                 Agent a = alive[startIndex + j];
-                float ang = ((float)j / (float)count) * 2f * (float)Math.PI;
+                float ang = ((float)j / count) * 2f * (float)Math.PI;
                 Vec3 pos = new Vec3(
                     center.X + (float)Math.Cos(ang) * radius,
                     center.Y + (float)Math.Sin(ang) * radius,
