@@ -309,10 +309,10 @@ namespace WuGangProbe
         {
             try
             {
-                string log = System.IO.Path.Combine(
+                string log = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.Personal),
                     "Mount and Blade II Bannerlord", "Logs", "wugang_probe_physics.log");
-                string dir = System.IO.Path.GetDirectoryName(log);
+                string dir = Path.GetDirectoryName(log);
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
                 string colliderPrefab = collider?.GetPrefabName() ?? "null";
                 string visualPrefab = visual?.GetPrefabName() ?? "null";
@@ -327,10 +327,10 @@ namespace WuGangProbe
         {
             try
             {
-                string log = System.IO.Path.Combine(
+                string log = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.Personal),
                     "Mount and Blade II Bannerlord", "Logs", "wugang_probe_physics.log");
-                string dir = System.IO.Path.GetDirectoryName(log);
+                string dir = Path.GetDirectoryName(log);
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
                 File.AppendAllText(log, string.Format("[{0:HH:mm:ss}] NOTE {1}", DateTime.Now, msg) + Environment.NewLine);
             }
